@@ -1,0 +1,9 @@
+namespace PanelAssignment
+{
+    internal class CResponse
+    {
+        public CResponse()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PanelAssignment.Packets
+{
+    internal class CPacketDescription
+    {
+        public CPacketDescription(CSmaPacket objSmaPacket)
+        {
+        }
+    }
+}

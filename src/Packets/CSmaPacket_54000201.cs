@@ -1,0 +1,59 @@
+using System;
+using System.Diagnostics;
+
+namespace PanelAssignment.Packets
+{
+    public class CSmaPacket_54000201
+    {
+        public byte [] abPayLoad {
+            get {
+                return _objSmaPacket.abPayLoad;
+            }
+        }
+        public byte bGapIndex {
+            get {
+                int iIndex = 58;
+                return abPayLoad[iIndex];
+            }
+        }
+        public int gap {
+            get {
+                switch ((int)bGapIndex)
+                {
+                    case (0x08):
+                        return 40; // unconfirmed
+                    case (0x10):
+                        return 40;
+                    case (0x40):
+                        return 28;
+                    case (0x00):
+                        return 16; // undetected;
+                    default:
+                        string str = "CSmaPacket_54000201::get_gap() Invalid Gap Index. GapIndex: " + bGapIndex.ToString("X2");
+                        Debug.Print(str);
+                        return 0;
+                }
+            }
+        }
+        bool bKnownGap { get { return !(this.gap == 0); } }
+        #region underlying packet
+
+        public CSmaPacket _objSmaPacket = null;
+        #endregion
+
+        public CSmaPacket_54000201(CSmaPacket objSmaPacket)
+        {
+            _objSmaPacket = objSmaPacket;
+            _objSmaPacket.gap = this.gap;
+
+            if (!bKnownGap)
+            {
+                throw new Exception("CSmaPacket_54000201() Unknown format.");
+            }
+        }
+        public override string ToString()
+        {
+            return _objSmaPacket.GetDataTableDescription();
+        }
+    }
+}
