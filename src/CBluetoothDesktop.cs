@@ -166,6 +166,7 @@ namespace PanelAssignment
 					}
 				}
 
+				bPumpShutdown = false;
 				Thread t = new Thread(ReadPump);
 				t.Name = "BlueTooth_RecvPump";
 				t.Start();

@@ -532,6 +532,15 @@ using PanelAssignment.Packets;
                         case CSmaPacket.eSmaPacketType.ParamValues51000201_Brown:
                             {
                                 CSmaPacket_51000201_Brown objDetailedPacket = (CSmaPacket_51000201_Brown)objSmaPacket.objDetailedPacket;
+                                if (this.OnPowerOutputMeasurement != null)
+                                    this.OnPowerOutputMeasurement(this, objSmaPacket.i2FromSerialNo, objDetailedPacket.uiTotalPower, objDetailedPacket.dtm);
+                                break;
+                            }
+                        case CSmaPacket.eSmaPacketType.ParamValues54000201:
+                            {
+                                CSmaPacket_54000201 objDetailedPacket = (CSmaPacket_54000201)objSmaPacket.objDetailedPacket;
+                                if (this.OnDailyOutputMeasurement != null && objDetailedPacket.uiKey == 0x2622) // Total generated today
+                                    this.OnDailyOutputMeasurement(this, objSmaPacket.i2FromSerialNo, objDetailedPacket.uiValue, objDetailedPacket.dtm);
                                 break;
                             }
                         default:

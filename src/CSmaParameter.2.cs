@@ -44,6 +44,9 @@ namespace PanelAssignment
 2e 83   ""Currently set apparent power limit""	Watts			1
 48 21	""Operation.Health""		Unknown			1
 2f 83   ""Inverter.VALim""	Watts			1
+78 87   ""ILMT""	Amps			1000
+79 87   ""VLMT""	Volts			100
+1e 87   ""MFR""	none			1
 ";
 
         #region Struct for private returns

@@ -69,8 +69,17 @@ namespace PanelAssignment
 #endregion
 
 
-        private static void Init1()
+        private static void Init()
         {
+            // The rows of strSmaIn: key low, key high, "description", units, divisor. The first row wins where a name repeats.
+            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(strSmaIn,
+                @"^([0-9a-f]{2}) ([0-9a-f]{2})\s+""([^""]*)""\s+(\S+)\s+(\S+)", System.Text.RegularExpressions.RegexOptions.Multiline))
+            {
+                byte k2 = byte.Parse(m.Groups[1].Value, NumberStyles.HexNumber), k1 = byte.Parse(m.Groups[2].Value, NumberStyles.HexNumber);
+                CSmaParameter sp = new CSmaParameter((ushort)(k1 * 256 + k2), k1, k2, m.Groups[3].Value, m.Groups[4].Value, double.Parse(m.Groups[5].Value, CultureInfo.InvariantCulture));
+                if (!dctKey.ContainsKey(sp.uiKey)) dctKey.Add(sp.uiKey, sp);
+                if (!dctTag.ContainsKey(sp.description)) dctTag.Add(sp.description, sp);
+            }
         }
 
         /* I want to be able to create a new CSmaParameter from *any* other.

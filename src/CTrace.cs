@@ -503,6 +503,7 @@ namespace PanelAssignment
             {
                 ThreadStart tsLogToDisk = new ThreadStart(vLogToDisk_Background);
                 t = new Thread(tsLogToDisk);
+                t.IsBackground = true;
                 t.Start();
 
             }
@@ -542,6 +543,8 @@ namespace PanelAssignment
 
         public static void vLogMasterFlushToDisk()
         {
+        // One flush at a time: the log-to-disk thread and a direct caller both append to the file.
+        lock (objLockLogUpload) {
             bool bLogRolled = false;
 
             string strLines = "";
@@ -700,6 +703,7 @@ namespace PanelAssignment
             {
                 vLastResortLog("vLogMasterFlushToDisk", "Write milestone index streams. Exception. more information:" + ex.Message);
             }
+        }
         }
 
         public static int iInstanceLogEnvironment = 0;

@@ -57,7 +57,7 @@ namespace PanelAssignment.Packets
             }
         }
 
-        public string ToString()
+        public override string ToString()
         {
             return _objSmaPacket.strGetPreamble() +
                 " Level1Init Response. InvType: " + _bInvTypeHigh.ToString("X2") + _bInvTypeLow.ToString("X2") +

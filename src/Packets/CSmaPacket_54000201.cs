@@ -51,6 +51,13 @@ namespace PanelAssignment.Packets
                 throw new Exception("CSmaPacket_54000201() Unknown format.");
             }
         }
+        /// <summary>
+        /// The first record: its key, counter value and time.
+        /// </summary>
+        public ushort uiKey { get { return _objSmaPacket.lstRecords()[0].uiKey; } }
+        public ulong uiValue { get { return CSmaPacket.uiLittleEndian(abPayLoad, 63, 8); } }
+        public DateTime dtm { get { return _objSmaPacket.lstRecords()[0].dtm; } }
+
         public override string ToString()
         {
             return _objSmaPacket.GetDataTableDescription();
