@@ -359,12 +359,25 @@ namespace PanelAssignment
                 lst.AddRange(new byte[] { 0, 0, 0x7E });
             CSmaPacket p = new CSmaPacket(lst.ToArray(), false);
             if (p.bLevel2Packet)
-            {
-                p.i2ToSerialAddr = uiToSerialAddr;
-                p.i2FromSerialAddr = uiSerialAddrPC;
-                p.ui2PacketId = (ushort)(0x8000 | (System.Threading.Interlocked.Increment(ref iPacketId) & 0x7FFF));
-            }
+                p.AddressLevel2(uiToSerialAddr, uiSerialAddrPC);
             return new CSmaPacket(p.abFrame, false);
+        }
+
+        private void AddressLevel2(ulong uiToSerialAddr, ulong uiFromSerialAddr)
+        {
+            i2ToSerialAddr = uiToSerialAddr;
+            i2FromSerialAddr = uiFromSerialAddr;
+            ui2PacketId = (ushort)(0x8000 | (System.Threading.Interlocked.Increment(ref iPacketId) & 0x7FFF));
+        }
+
+        /// <summary>
+        /// The data of a write: first and last record index zero, then a record's code and time.
+        /// </summary>
+        public static List<byte> lstWriteData(ushort uiKey, byte bType, DateTime dtm)
+        {
+            List<byte> lst = new List<byte>(new byte[8]) { 0x01, (byte)uiKey, (byte)(uiKey >> 8), bType };
+            lst.AddRange(BitConverter.GetBytes((uint)(dtm - new DateTime(1970, 1, 1)).TotalSeconds));
+            return lst;
         }
 
         /// <summary>
@@ -389,11 +402,7 @@ namespace PanelAssignment
                 p.ab1To = ab1To ?? dctSerialNo_BtAddress[uiSerialNo];
                 if (ab1From != null) p.ab1From = ab1From;
                 if (p.bLevel2Packet)
-                {
-                    p.i2ToSerialAddr = dctSerialNo_SerialAddr[uiSerialNo];
-                    p.i2FromSerialAddr = uiFromSerialAddr;
-                    p.ui2PacketId = (ushort)(0x8000 | (System.Threading.Interlocked.Increment(ref iPacketId) & 0x7FFF));
-                }
+                    p.AddressLevel2(dctSerialNo_SerialAddr[uiSerialNo], uiFromSerialAddr);
                 foreach (SmaPacketByteSequence s in aSequences ?? new SmaPacketByteSequence[0])
                     Array.Copy(s.abBytes, 0, p.abFrame, s.iOffset, s.abBytes.Length);
                 return new CSmaPacket(p.abFrame, false);

@@ -12,9 +12,7 @@ namespace PanelAssignment.Packets
         /// </summary>
         public CSmaPacket_5802010E(ulong uiDestSerialNo, CSmaParameter objSmaParameter, UInt16 uiValue, UInt16 uiMax, DateTime? dtm = null, UInt16 uiDivisor = 0)
         {
-            List<byte> lst = new List<byte>(new byte[8]);
-            lst.AddRange(new byte[] { 0x01, (byte)objSmaParameter.uiKey, (byte)(objSmaParameter.uiKey >> 8), 0x00 });
-            lst.AddRange(BitConverter.GetBytes((uint)((dtm ?? DateTime.UtcNow) - new DateTime(1970, 1, 1)).TotalSeconds));
+            List<byte> lst = CSmaPacket.lstWriteData(objSmaParameter.uiKey, 0x00, dtm ?? DateTime.UtcNow);
             lst.AddRange(BitConverter.GetBytes((uint)uiValue));
             lst.AddRange(BitConverter.GetBytes((uint)uiMax));
             lst.AddRange(BitConverter.GetBytes((uint)uiDivisor));
