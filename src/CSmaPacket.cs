@@ -7,7 +7,7 @@ using PanelAssignment.Packets;
 
 namespace PanelAssignment
 {
-    /* An SMA Bluetooth frame (shared/PROTOCOL.md): kept unescaped in abFrame, so that the frame indices
+    /* An SMA Bluetooth frame: kept unescaped in abFrame, so that the frame indices
      * of the protocol are the indices here; abPayLoad[i] is abFrame[i + 4].
      */
     public class CSmaPacket
@@ -241,7 +241,9 @@ namespace PanelAssignment
                 {
                     case 0x00: r.dValue = uiGet(i + 8, 8) / dDivisor; break;
                     case 0x40: r.dValue = (int)r.aValues[0] / dDivisor; break;
-                    case 0x08: r.dValue = (r.aValues[0] & 0xFFFFFF) / dDivisor; break;
+                    case 0x08:
+                        uint uiInForce = Enumerable.Range(0, 8).Select(j => (uint)uiGet(i + 8 + 4 * j, 4)).FirstOrDefault(ui => (ui >> 24) == 0x01);
+                        r.dValue = ((uiInForce == 0 ? r.aValues[0] : uiInForce) & 0xFFFFFF) / dDivisor; break;
                 }
                 r.strValue = r.bType == 0x10 ? Encoding.ASCII.GetString(abFrame, i + 8, 32).TrimEnd('\0') : r.dValue.ToString();
                 lst.Add(r);

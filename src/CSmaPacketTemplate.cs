@@ -4,8 +4,8 @@ using System.Diagnostics;
 
 namespace PanelAssignment
 {
-    /* The packets CSmaDialog sends by name, made once the local adapter's address is known
-     * (shared/PROTOCOL.md, "Packets the dialog exchanges"). CSmaPacket.NewTemplated copies and addresses them.
+    /* The packets CSmaDialog sends by name, made once the local adapter's address is known.
+     * CSmaPacket.NewTemplated copies and addresses them.
      */
     public static class CSmaPacketTemplate
     {

@@ -190,7 +190,8 @@ namespace PanelAssignment.Tests
         [Fact]
         public void SetVlmtAndSetMfrReachTheDeviceAndShowInTheNextRead()
         {
-            ConcurrentDictionary<ulong, uint[]> dctVlmt = Handle((ushort)parameter.VLMT), dctMfr = Handle((ushort)parameter.MFR);
+            ConcurrentDictionary<ulong, string> dctMfrText = new ConcurrentDictionary<ulong, string>();
+            ConcurrentDictionary<ulong, uint[]> dctVlmt = Handle((ushort)parameter.VLMT), dctMfr = Handle((ushort)parameter.MFR, dctMfrText);
             Exception exVlmt = null;
             Run(d =>
             {
@@ -205,6 +206,7 @@ namespace PanelAssignment.Tests
             Assert.Equal(25000u, dctVlmt[CSmaDialog.uiSerialNoI604][0]);
             Assert.Equal(308u, uiTagInForce(dctMfr[CSmaDialog.uiSerialNoI604]));
             Assert.Equal(303u, uiTagInForce(dctMfr[CSmaDialog.uiSerialNoI282]));
+            Assert.Equal("303", dctMfrText[CSmaDialog.uiSerialNoI153]);
             Assert.Equal("Failed to set VLMT. Value is greater than 280.", exVlmt.Message);
         }
     }

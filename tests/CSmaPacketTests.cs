@@ -15,7 +15,7 @@ namespace PanelAssignment.Tests
 
     public class CSmaPacketTests
     {
-        // Frames built by hand per shared/PROTOCOL.md, so the library is checked against the protocol, not against itself.
+        // Frames built by hand, so the library is checked against the protocol, not against itself.
         static readonly byte[] BtI153 = { 0xFB, 0x55, 0x20, 0x25, 0x80, 0x00 }, BtLocal = { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06 };
         const ulong AddrI153 = 138293815083136, AddrSensor = 1181286536, AddrPC = 61607659110520;
         const uint Time = 1700000000;

@@ -1,6 +1,6 @@
 // Stand-in for an SMA Bluetooth plant (root inverter I153 relaying I604, I282 and SENSOR), not the real
 // devices: it listens on loopback TCP where the library's InTheHand.Net stand-in carries the RFCOMM link,
-// and builds and reads frames on its own, following shared/PROTOCOL.md (the contract both sides check).
+// and builds and reads frames on its own.
 using System;
 using System.Collections.Generic;
 using System.IO;
