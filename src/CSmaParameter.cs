@@ -96,7 +96,7 @@ namespace PanelAssignment
             if (s == null)
                 return "null";
             else
-                return "\"" + s + "\"";
+                return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         }
 
 
@@ -189,7 +189,7 @@ namespace PanelAssignment
                     if (sp.lAddress != 0)
                         File.AppendAllText(strFilePath_SmaParameters_Cs, string.Format("    dctAddr.Add({0},objSmaParameter);" + Environment.NewLine, sp.lAddress));
                     if (sp.strTagName != null)
-                        File.AppendAllText(strFilePath_SmaParameters_Cs, string.Format("    dctTag.Add(\"{0}\",objSmaParameter);" + Environment.NewLine, sp.strTagName));
+                        File.AppendAllText(strFilePath_SmaParameters_Cs, string.Format("    dctTag.Add({0},objSmaParameter);" + Environment.NewLine, str(sp.strTagName)));
                     if (sp.uiKey != 0)
                         File.AppendAllText(strFilePath_SmaParameters_Cs, string.Format("    dctKey.Add({0},objSmaParameter);" + Environment.NewLine, sp.uiKey));
                     File.AppendAllText(strFilePath_SmaParameters_Cs, "}" + Environment.NewLine);
@@ -232,13 +232,13 @@ namespace PanelAssignment
                         ulong ulAddress = ulong.Parse(strTemp, NumberStyles.HexNumber);
 
                         ls.Add(ulAddress);
-
-                        i = strKeys.IndexOf(" address=\"", i + (" address=\"".Length));
                     }
                     catch (Exception ex)
                     {
                         Debug.Print("LoadFile() Exception " + ex);
                     }
+
+                    i = strKeys.IndexOf(" address=\"", i + (" address=\"".Length));
                 }
 
 
@@ -381,7 +381,8 @@ namespace PanelAssignment
                         else { Debug.Print("CSmaParameter::Init2() Duplicate address: " + ul.ToString("X8")); }
 
 
-                        if (!dctTag.ContainsKey(sp.strTagName))
+                        if (sp.strTagName == null) { Debug.Print("CSmaParameter::Init2() Missing tag. Param address: " + ul.ToString("X8")); }
+                        else if (!dctTag.ContainsKey(sp.strTagName))
                         {
                             dctTag.Add(sp.strTagName, sp);
                         }
@@ -450,14 +451,16 @@ namespace PanelAssignment
 
                     CSmaParameter sp = GetParameterByAddress(strKey);
 
-                    dctAddr.Add(ul, sp);
+                    if (sp == null) { Debug.Print("CSmaParameter::Init2() Did not find parameter with key: " + ul.ToString("X8")); continue; }
 
-                    dctTag.Add(sp.strTagName, sp);
+                    if (!dctAddr.ContainsKey(ul)) dctAddr.Add(ul, sp);
+
+                    if (sp.strTagName != null && !dctTag.ContainsKey(sp.strTagName)) dctTag.Add(sp.strTagName, sp);
 
                     ushort uipara = (ushort)(((ul & 0x00ff0000) >> 16) + (ul & 0x0000ff00));
 
 
-                    dctKey.Add(uipara, sp);
+                    if (!dctKey.ContainsKey(uipara)) dctKey.Add(uipara, sp);
                 }
             }
             catch (Exception ex)
@@ -529,6 +532,7 @@ namespace PanelAssignment
             {
                 Debug.Print("CSmaParameter::GetParameterDetails() XmlNode " + xnXmlItem.OuterXml);
                 Debug.Print("CSmaParameter::GetParameterDetails() Exception " + ex);
+                return null;
             }
 
             return sp;

@@ -38,8 +38,9 @@ namespace PanelAssignment.Tests
                 Environment.CurrentDirectory = tmp;
                 File.WriteAllText(Path.Combine(@"c:\temp\WebBoxXml", "152-Settings-GridMonitoring.txt"),
                     "<?xml version=\"1.0\"?><Items><XmlItem address=\"5802879C01\" tagName=\"GridGuard.Cntry.VolCtl.hhLim\" displayType=\"Fix2\" " +
-                    "unit=\"V\" name=\"Voltage monitoring upper maximum\" itemType=\"Parameter\" readOnly=\"false\" /></Items>");
-                CSmaParameter.GenerateCode();
+                    "unit=\"V\" name=\"Voltage monitoring upper maximum\" itemType=\"Parameter\" readOnly=\"false\" />" +
+                    "<XmlItem address=\"\" name=\"No address\" /></Items>");
+                Assert.True(System.Threading.Tasks.Task.Run(() => CSmaParameter.GenerateCode()).Wait(10000), "GenerateCode did not complete.");
                 string[] lines = File.ReadAllLines(@"c:\temp\SmaNavigator-SmaParameters.cs");
                 Assert.Contains("    dctTag.Add(\"GridGuard.Cntry.VolCtl.hhLim\",objSmaParameter);", lines);
                 Assert.Contains("    dctKey.Add(" + 0x879C + ",objSmaParameter);", lines);
