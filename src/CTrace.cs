@@ -104,7 +104,7 @@ namespace PanelAssignment
             }
             catch (Exception ex)
             {
-                vLastResortLog("vLog", string.Format(strFormat, a));
+                vLastResortLog("vLog", strFormat + " Exception. more information:" + ex.Message);
             }
         }
 
@@ -147,7 +147,7 @@ namespace PanelAssignment
 
                 vCaller(ref strFunction, ref strModule);
 
-                if (!CTraceFilter.bCaptureFilterIncludes(strFunction, strModule, CTrace.eType.Exception))
+                if (!CTraceFilter.bCaptureFilterIncludes(strModule, strFunction, CTrace.eType.Exception))
                     return;
 
                 // Log the exception first 
@@ -408,7 +408,7 @@ namespace PanelAssignment
 
                 IntPtr hInst = Marshal.GetHINSTANCE(mAssembly);
 
-                return (uint)(Int32)hInst;
+                return (uint)hInst.ToInt64();
 
             }
             catch (Exception ex) // lint !e534
@@ -461,9 +461,11 @@ namespace PanelAssignment
         {
             try
             {
-                StreamWriter aFile = File.AppendText(strFilePathLastRestortLog);
-                aFile.WriteLine(DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " " + strFunction + " " + Thread.CurrentThread.GetHashCode() + " " + s1);
-                aFile.Close();
+                using (StreamWriter aFile = File.AppendText(strFilePathLastRestortLog))
+                {
+                    aFile.WriteLine(DateTime.Now.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss.fffff") + " " + strFunction + " " + Thread.CurrentThread.GetHashCode() + " " + s1);
+                    aFile.Close();
+                }
             }
             catch
             {
@@ -739,14 +741,15 @@ namespace PanelAssignment
                     vLog("()                Process ID: " + iProcessId);
                     vLog("()                Session ID: " + iSessionId);
                     // Check to determine if this process is a Windows Service.
-                    ManagementObjectSearcher query1 = new ManagementObjectSearcher("root\\CIMV2", "SELECT DisplayName FROM Win32_Service WHERE ProcessId = " + iProcessId);
-
-
                     string serviceDisplayName = null;
-                    foreach (ManagementObject a in query1.Get())
+                    using (ManagementObjectSearcher query1 = new ManagementObjectSearcher("root\\CIMV2", "SELECT DisplayName FROM Win32_Service WHERE ProcessId = " + iProcessId))
+                    using (ManagementObjectCollection moc = query1.Get())
                     {
-                        serviceDisplayName = a["DisplayName"].ToString();
-                        break;
+                        foreach (ManagementObject a in moc)
+                        {
+                            serviceDisplayName = a["DisplayName"].ToString();
+                            break;
+                        }
                     }
                     if (serviceDisplayName != null)
                     {
@@ -775,8 +778,8 @@ namespace PanelAssignment
                 vLog("()               System Path: " + Environment.GetEnvironmentVariable("windir"));
                 vLog("()       User 'TMP' Variable: " + Environment.GetEnvironmentVariable("TMP", EnvironmentVariableTarget.User));
 
-                vLog("()      'Program Files' Path: " + Environment.GetEnvironmentVariable(Environment.SpecialFolder.ProgramFiles.ToString()));
-                vLog("()   'Application Data' Path: " + Environment.GetEnvironmentVariable(Environment.SpecialFolder.ApplicationData.ToString()));
+                vLog("()      'Program Files' Path: " + Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+                vLog("()   'Application Data' Path: " + Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
 
 
                 vLog("()   Machine 'TEMP' Variable: " + Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine));

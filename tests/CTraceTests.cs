@@ -34,6 +34,7 @@ namespace PanelAssignment.Tests
         {
             string strLine = "CTraceTests line " + Guid.NewGuid();
 
+            CTrace.vLog("{0} {1}", strLine); // a template its arguments do not fill goes to the last-resort log, throwing nothing
             CTrace.vLog(strLine);
             CTrace.vLogMasterFlushToDisk();
 
