@@ -158,6 +158,7 @@ namespace PanelAssignment
 					catch (Exception ex)
 					{
 						exLastConnectException = ex;
+						if (objBluetoothClient != null) objBluetoothClient.Dispose();
 						i++;
 						string strMsg = string.Format("Connect retry ({0})", i);
 						Debug.Print(strMsg);
@@ -235,8 +236,8 @@ namespace PanelAssignment
 			s.Flush();
 		}
 
-		public static bool bPumpShutdown = false;
-		public static AutoResetEvent evtShutdown = new AutoResetEvent(false);
+		public bool bPumpShutdown = false;
+		public AutoResetEvent evtShutdown = new AutoResetEvent(false);
 
 		/// <summary>
 		/// Read pump.
@@ -295,6 +296,10 @@ namespace PanelAssignment
 				byte[] ab = new byte[1];
 
 				int i = s.Read(ab, 0, 1);
+				if (i < 1)
+				{
+					throw new EndOfStreamException("Stream ended while reading packet start.");
+				}
 
 				// The first byte has to be the packet start marker.
 				if (ab[0] != 0x7E)

@@ -52,6 +52,7 @@ using PanelAssignment.Packets;
             private System.Collections.Generic.Dictionary<UInt64, DateTime> dctLastPingResponse = new Dictionary<ulong, DateTime>();
             private bool bKeepAlive = true;
             private AutoResetEvent evtShutdownKeepAlive = new AutoResetEvent(false);
+            private TimeSpan tsStartTimeout = new TimeSpan(0, 0, 15);
             public CSmaDialog()
             {
                 if (System.Threading.Interlocked.Increment(ref iInstanceCount) > 1)
@@ -59,6 +60,7 @@ using PanelAssignment.Packets;
                     System.Threading.Interlocked.Decrement(ref iInstanceCount);
                     string strMsg = "Failed to start new dialog. There is an existing dialog.";
                     System.Diagnostics.Debug.Print(strMsg);
+                    GC.SuppressFinalize(this);
                     throw new Exception(strMsg);
                 }
             }
@@ -107,7 +109,7 @@ using PanelAssignment.Packets;
                     System.Delegate dReturn = null;
                     System.Collections.Generic.List<System.Delegate> dctDelegates = dctParam_Handler[uiKey];
                     foreach (System.Delegate d in dctDelegates)
-                        if (d.GetHashCode() == eh.GetHashCode())
+                        if (d.Equals(eh))
                             dReturn = d;
                     
                     dctDelegates.Remove(dReturn);            
@@ -134,7 +136,8 @@ using PanelAssignment.Packets;
 
                     objBluetoothDesktop.ReceivedSmaPacket += new CBluetoothDesktop.___ReceivedSmaPacket(this.ReceivedSmaPacket);
 
-                    evtLogonPingRecv.WaitOne();
+                    if (!evtLogonPingRecv.WaitOne(tsStartTimeout))
+                        throw new Exception("Failed to start dialog. No LogonPing received.");
                     objBluetoothDesktop.Send(CSmaPacket.NewTemplated(0, "LogonPing",
                         new CSmaPacket.SmaPacketByteSequence[] { new CSmaPacket.SmaPacketByteSequence(0x1A, new byte[] { bSmaBlueToothChannelNo }) },
                         61607659110520,
@@ -144,7 +147,8 @@ using PanelAssignment.Packets;
                         0xFF, // priority
                         (UInt16)0xFFFF));      // encyption status
 
-                    evtLogonPing2Recv.WaitOne();
+                    if (!evtLogonPing2Recv.WaitOne(tsStartTimeout))
+                        throw new Exception("Failed to start dialog. No LogonPing2 received.");
                     objBluetoothDesktop.Send(CSmaPacket.NewTemplated(uiDestSerialNo, "Ping"));
 
                     foreach (ulong serialNo in aSerialNos)
@@ -154,8 +158,11 @@ using PanelAssignment.Packets;
 
                     objBluetoothDesktop.Send(CSmaPacket.NewTemplated(uiSerialNoBroadcast, "Level1Init"));
 
+                    DateTime dtmWait = DateTime.Now;
                     while (dctDevices.Count < 3)
                     {
+                        if (DateTime.Now - dtmWait > tsStartTimeout)
+                            throw new Exception("Failed to start dialog. Fewer than three devices answered.");
                         evtNewDeviceResponse.WaitOne(100);
                     }
 
@@ -170,8 +177,11 @@ using PanelAssignment.Packets;
 
                     #region this stuff was in the original messages, so I thought I'd leav it anyway
 
+                    dtmWait = DateTime.Now;
                     while (dctLogonResponses.Count < 3)
                     {
+                        if (DateTime.Now - dtmWait > tsStartTimeout)
+                            throw new Exception("Failed to start dialog. Fewer than three devices answered the logon.");
                         evtLogonResponse.WaitOne(100);
                     }
                     #endregion
@@ -194,7 +204,9 @@ using PanelAssignment.Packets;
                     System.Threading.Thread.Sleep(1000);
                     while (bKeepAlive)
                     {
-                        UInt64[] asSerialNos = dctLogonResponses.Keys.ToArray<ulong>();
+                        UInt64[] asSerialNos;
+                        lock (dctLogonResponses)
+                            asSerialNos = dctLogonResponses.Keys.ToArray<ulong>();
                         foreach (UInt64 uiSerialNo in asSerialNos)
                             Ping(uiSerialNo);
 
@@ -217,7 +229,9 @@ using PanelAssignment.Packets;
             }
             public void GetDailyOutputTotal()
             {
-                UInt64[] asSerialNos = dctLogonResponses.Keys.ToArray<ulong>();
+                UInt64[] asSerialNos;
+                lock (dctLogonResponses)
+                    asSerialNos = dctLogonResponses.Keys.ToArray<ulong>();
                 foreach (UInt64 uiSerialNo in asSerialNos)
                 {
                     objBluetoothDesktop.Send(CSmaPacket.NewTemplated(uiSerialNo, "S1.5-0054-Black"));
@@ -242,7 +256,9 @@ using PanelAssignment.Packets;
             }
             public void GetDeviceSettings()
             {
-                UInt64[] asSerialNos = dctLogonResponses.Keys.ToArray<ulong>();
+                UInt64[] asSerialNos;
+                lock (dctLogonResponses)
+                    asSerialNos = dctLogonResponses.Keys.ToArray<ulong>();
                 foreach (UInt64 uiSerialNo in asSerialNos)
                 {
                     if (uiSerialNo == uiSerialNoSENSOR)
@@ -521,11 +537,14 @@ using PanelAssignment.Packets;
                         case CSmaPacket.eSmaPacketType.LogonResponse:
                             {
                                 CSmaPacket_FFFD040X objDetailedPacket = (CSmaPacket_FFFD040X)objSmaPacket.objDetailedPacket;
-                                if (this.dctLogonResponses.ContainsKey(objSmaPacket.i2FromSerialNo))
+                                lock (dctLogonResponses)
                                 {
-                                    this.dctLogonResponses.Remove(objSmaPacket.i2FromSerialNo);
+                                    if (this.dctLogonResponses.ContainsKey(objSmaPacket.i2FromSerialNo))
+                                    {
+                                        this.dctLogonResponses.Remove(objSmaPacket.i2FromSerialNo);
+                                    }
+                                    this.dctLogonResponses.Add(objSmaPacket.i2FromSerialNo, objDetailedPacket);
                                 }
-                                this.dctLogonResponses.Add(objSmaPacket.i2FromSerialNo, objDetailedPacket);
                                 evtLogonResponse.Set();
                                 break;
                             }
@@ -617,7 +636,7 @@ using PanelAssignment.Packets;
                     else
                     {
                         ushort c = (ushort)strPassword[j];
-                        byte x = (byte)((c + b) % 255);
+                        byte x = (byte)((c + b) % 256);
                         lstResult.Add(x);
                         j++;
                     }

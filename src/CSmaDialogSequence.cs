@@ -189,17 +189,19 @@ namespace PanelAssignment
 
             try
             {
-                _dtLastAttemptStart = DateTime.Now;
-
                 while (_bRunPump)
                 {
                     // send complete dialog sequence; wait for timeout
                     try
                     {
+                        _dtLastAttemptStart = DateTime.Now;
                         _iNoOfPacketsSent = 0;
                         _iNoOfExpectedPacketsReceived = 0;
-                        _lPendingIn.Clear();
-                        _lPendingIn.AddRange(_lIncoming);    // take copy of expected replies.
+                        lock (_lPendingIn)
+                        {
+                            _lPendingIn.Clear();
+                            _lPendingIn.AddRange(_lIncoming);    // take copy of expected replies.
+                        }
 
                         foreach (CSmaPacket p in _lOutgoing)
                         {
@@ -233,20 +235,19 @@ namespace PanelAssignment
                             if (evtTimeout != null) evtTimeout(this);
                             return;
                         }
-                        else
-                        {
-                            _iNoOfSuccesses++;
-                        }
 
                         while (_bRunPump && (DateTime.Now - _dtLastAttemptStart) < _tsSequenceRepeatDelay)
                         {
                             _evtShutdownPump.WaitOne(1000);
                         }
+                        return;
                     }
                     catch (Exception e)
                     {
                         exc = e;
+                        _iNoOfFailures++;
                         _evtShutdownPump.WaitOne(1000);
+                        return;
                     }
 
                 }
@@ -272,18 +273,23 @@ namespace PanelAssignment
                 if (!objSmaPacketReceived.bLevel2Packet) return;
                 if (!objSmaPacketReceived.bTerminated) return;
 
-                foreach (CSmaPacket p in _lPendingIn)
+                lock (_lPendingIn)
                 {
-                    if (objSmaPacketReceived.bMatches2SourceAndFunctionPayload(p))
+                    foreach (CSmaPacket p in _lPendingIn)
                     {
-                        objRemove = p;
-                        break;
+                        if (objSmaPacketReceived.bMatches2SourceAndFunctionPayload(p))
+                        {
+                            objRemove = p;
+                            break;
+                        }
                     }
+
+                    if (objRemove != null)
+                        _lPendingIn.Remove(objRemove);
                 }
 
                 if (objRemove != null)
                 {
-                    _lPendingIn.Remove(objRemove);
                     _iNoOfExpectedPacketsReceived++;
 
                     if (_lPendingIn.Count == 0)

@@ -86,7 +86,7 @@ namespace PanelAssignment
                     case 0x51000201: objDetailedPacket = new CSmaPacket_51000201_Brown(this); break;
                     case 0x54000201: objDetailedPacket = new CSmaPacket_54000201(this); break;
                     default:
-                        if ((uiFuncCode & 0xFF0000FF) == 0x61000001) objDetailedPacket = new CSmaPacket_61XXXX01(this);
+                        if (bLevel2Packet && (uiFuncCode & 0xFF0000FF) == 0x61000001) objDetailedPacket = new CSmaPacket_61XXXX01(this);
                         break;
                 }
             }

@@ -4,6 +4,8 @@ namespace PanelAssignment.Tests
     using System.Collections.Concurrent;
     using System.IO;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
     using System.Runtime.CompilerServices;
     using System.Threading;
     using SmaPlant;
@@ -52,8 +54,11 @@ namespace PanelAssignment.Tests
                 catch (Exception) when (i < 100) { GC.Collect(); GC.WaitForPendingFinalizers(); Thread.Sleep(100); }
             }
             subscribe(objSmaDialog);
-            Assert.True(System.Threading.Tasks.Task.Run(() => objSmaDialog.Start(CSmaDialog.uiSerialNoI153, strUserName, strPassword)).Wait(30000), "Start did not complete.");
-            try { job(objSmaDialog); }
+            try
+            {
+                Assert.True(System.Threading.Tasks.Task.Run(() => objSmaDialog.Start(CSmaDialog.uiSerialNoI153, strUserName, strPassword)).Wait(30000), "Start did not complete.");
+                job(objSmaDialog);
+            }
             finally { objSmaDialog.Stop(); }
         }
 
@@ -89,6 +94,38 @@ namespace PanelAssignment.Tests
             // Start pings five times; the keep-alive then pings every device that answered the logon.
             int iPings = objLog.ToString().Split('\n').Count(str => str.Contains(" rx ") && str.Substring(str.IndexOf(" rx ") + 4).Split('-')[16] == "03");
             Assert.True(iPings >= 5 + 3, "Pings: " + iPings);
+        }
+
+        [Fact]
+        public void StartFailsWhenNoLogonPingComes()
+        {
+            TcpListener objSilentLink = new TcpListener(IPAddress.Loopback, 0);
+            objSilentLink.Start();
+            Environment.SetEnvironmentVariable("SMA_BLUETOOTH_LINK", "127.0.0.1:" + ((IPEndPoint)objSilentLink.LocalEndpoint).Port);
+            try
+            {
+                AggregateException ex = Assert.Throws<AggregateException>(() => Run(d => { }));
+                Assert.Equal("Failed to start dialog. No LogonPing received.", ex.InnerException.Message);
+            }
+            finally { objSilentLink.Stop(); }
+        }
+
+        [Fact]
+        public void AReadPumpEndsWhenItsOwnLinkIsClosed()
+        {
+            CSmaPlant objPlant2 = new CSmaPlant();
+            objPlant2.Start();
+            CBluetoothDesktop objLink = new CBluetoothDesktop(), objLink2 = new CBluetoothDesktop();
+            ManualResetEvent evtPump2Shutdown = new ManualResetEvent(false);
+            objLink2.OnReadPumpShutdown += d => evtPump2Shutdown.Set();
+            objLink.Connect(CBluetoothDesktop.baI153);
+            Environment.SetEnvironmentVariable("SMA_BLUETOOTH_LINK", "127.0.0.1:" + objPlant2.iPort);
+            objLink2.Connect(CBluetoothDesktop.baI153);
+
+            objLink.Disconnect();
+            Assert.False(evtPump2Shutdown.WaitOne(3000), "Another link's Disconnect ended this link's pump.");
+            objPlant2.Stop();
+            Assert.True(evtPump2Shutdown.WaitOne(5000), "The pump went on after the plant closed the link.");
         }
 
         [Fact]

@@ -80,6 +80,15 @@ namespace InTheHand.Net.Sockets
 		{
 			return objTcpClient.GetStream();
 		}
+
+		/// <summary>
+		/// Release the link: the TCP connection, where there is one.
+		/// </summary>
+		public void Dispose()
+		{
+			if (objTcpClient != null)
+				objTcpClient.Close();
+		}
 	}
 
 	public class BluetoothSocket

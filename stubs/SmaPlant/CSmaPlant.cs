@@ -519,7 +519,7 @@ namespace SmaPlant
 		public static byte[] abPassword(bool bInstaller, string strPassword)
 		{
 			byte b = (byte)(bInstaller ? 187 : 136);
-			return Enumerable.Range(0, 12).Select(i => i < strPassword.Length ? (byte)((strPassword[i] + b) % 255) : b).ToArray();
+			return Enumerable.Range(0, 12).Select(i => i < strPassword.Length ? (byte)(strPassword[i] + b) : b).ToArray();
 		}
 
 		static byte[] abSlice(byte[] ab, int iFrom, int iCount) { return ab.Skip(iFrom).Take(iCount).ToArray(); }
