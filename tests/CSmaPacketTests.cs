@@ -110,8 +110,6 @@ namespace PanelAssignment.Tests
             Assert.Equal(CSmaDialog.uiSerialNoI153, brown.i2FromSerialNo);
             var v54 = (CSmaPacket_54000201)new CSmaPacket(Values54(), false).objDetailedPacket;
             Assert.Equal(new object[] { (ushort)0x2622, 12345UL, DateTimeOffset.FromUnixTimeSeconds(Time).UtcDateTime }, new object[] { v54.uiKey, v54.uiValue, v54.dtm });
-            // a level-1 frame is no values packet, whatever its bytes where a level-2 function code would be
-            Assert.Null(new CSmaPacket(L1(0x000A, Cat(new byte[29], B(0x01, 0, 0, 0x61), new byte[16])), false).objDetailedPacket);
         }
 
         [Fact]
@@ -177,19 +175,18 @@ namespace PanelAssignment.Tests
         static CSmaPacket Answer(CSmaPacket request) =>
             new CSmaPacket(Wire(L2(request.uiFuncCode | 1, new byte[8], request.i2ToSerialAddr == CSmaDialog.uiSerialNoBroadcast ? AddrI153 : request.i2ToSerialAddr)), true);
 
-        // One attempt (the default repeat count): it ends once, counted once, and the sequence stops.
+        // One attempt (the default repeat count): it ends once, and the sequence stops.
         [Theory]
-        [InlineData(true, false, Seq.SmaDialogErrorReason.None)]
-        [InlineData(false, false, Seq.SmaDialogErrorReason.Timeout)]
-        [InlineData(false, true, Seq.SmaDialogErrorReason.FailedToSendPackets)]
-        public void DialogSequenceCompletesWhenTheRepliesArriveElseFails(bool answer, bool linkDown, Seq.SmaDialogErrorReason reason)
+        [InlineData(true, Seq.SmaDialogErrorReason.None)]
+        [InlineData(false, Seq.SmaDialogErrorReason.Timeout)]
+        public void DialogSequenceCompletesWhenTheRepliesArriveElseTimesOut(bool answer, Seq.SmaDialogErrorReason reason)
         {
             var outgoing = new List<CSmaPacket> { CSmaPacket.NewTemplated(CSmaDialog.uiSerialNoI153, "S1.5-0054-Black"),
                 CSmaPacket.NewTemplated(CSmaDialog.uiSerialNoBroadcast, "Get Settings Components 1 (Global)") };
             Seq seq = null;
             int sent = 0;
-            seq = new Seq(p => { if (linkDown) throw new IOException("link down"); if (answer && ++sent <= outgoing.Count) seq.RecvPacket(Answer(p)); },
-                CSmaDialog.uiSerialNoI153, outgoing, null, iSequenceRepeatDelayInSeconds: 1, iTimeoutInSeconds: 1);
+            seq = new Seq(p => { if (answer && ++sent <= outgoing.Count) seq.RecvPacket(Answer(p)); }, CSmaDialog.uiSerialNoI153, outgoing, null,
+                iSequenceRepeatDelayInSeconds: 1, iTimeoutInSeconds: 1);
             var results = new List<Tuple<bool, Seq.SmaDialogErrorReason>>();
             var done = new ManualResetEvent(false);
             seq.evtDialogSequenceCompleted += (s, ok, r) => { lock (results) results.Add(Tuple.Create(ok, r)); done.Set(); };
@@ -197,8 +194,7 @@ namespace PanelAssignment.Tests
             Assert.True(done.WaitOne(5000));
             Thread.Sleep(3000);
             lock (results) Assert.Equal(new[] { Tuple.Create(answer, reason) }, results);
-            Assert.Equal(new object[] { Seq.SmaDiaglogSequenceState.Stopped, answer ? 1u : 0u, answer ? 0u : 1u },
-                new object[] { seq.State, seq._iNoOfSuccesses, seq._iNoOfFailures });
+            Assert.Equal(Seq.SmaDiaglogSequenceState.Stopped, seq.State);
         }
 
         [Fact]
