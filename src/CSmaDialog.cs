@@ -83,15 +83,15 @@ using PanelAssignment.Packets;
 
                     if (!dctParam_Handler.ContainsKey(uiKey))
                     {
-                        System.Collections.Generic.List<System.Delegate> dctDelegates = new List<Delegate>();
-                        dctDelegates.Add(eh);
-                        dctParam_Handler.Add(uiKey, dctDelegates);
+                        System.Collections.Generic.List<System.Delegate> lstDelegates = new List<Delegate>();
+                        lstDelegates.Add(eh);
+                        dctParam_Handler.Add(uiKey, lstDelegates);
                     }
                     else
                     {
-                        System.Collections.Generic.List<System.Delegate> dctDelegates = dctParam_Handler[uiKey];
-                        dctDelegates.Add(eh);
-                        dctParam_Handler[uiKey] = dctDelegates;
+                        System.Collections.Generic.List<System.Delegate> lstDelegates = dctParam_Handler[uiKey];
+                        lstDelegates.Add(eh);
+                        dctParam_Handler[uiKey] = lstDelegates;
                     }
                 }
             }
@@ -107,13 +107,13 @@ using PanelAssignment.Packets;
                     }
 
                     System.Delegate dReturn = null;
-                    System.Collections.Generic.List<System.Delegate> dctDelegates = dctParam_Handler[uiKey];
-                    foreach (System.Delegate d in dctDelegates)
+                    System.Collections.Generic.List<System.Delegate> lstDelegates = dctParam_Handler[uiKey];
+                    foreach (System.Delegate d in lstDelegates)
                         if (d.Equals(eh))
                             dReturn = d;
                     
-                    dctDelegates.Remove(dReturn);            
-                    dctParam_Handler[uiKey] = dctDelegates;
+                    lstDelegates.Remove(dReturn);            
+                    dctParam_Handler[uiKey] = lstDelegates;
                 }
             }
             public void Start(ulong uiDestSerialNo, string strUserName, string strPassword)
@@ -381,7 +381,7 @@ using PanelAssignment.Packets;
                 }
                 catch (Exception ex)
                 {
-                    Debug.Print("CSmaDialog::SetParameter() Exception " + ex);
+                    Debug.Print("CSmaDialog::SetParameterValue() Exception " + ex);
                     throw;
                 }
             }

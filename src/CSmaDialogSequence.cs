@@ -101,15 +101,15 @@ namespace PanelAssignment
 
                 foreach (CSmaPacket p in _lOutgoing)
                 {
-                    CSmaPacket nR = p.Copy();
-                    nR.ab1From = p.ab1To;
-                    nR.ab1To = p.ab1From;
-                    nR.i2FromSerialAddr = p.i2ToSerialAddr;
-                    nR.i2ToSerialAddr = p.i2FromSerialAddr;
-                    nR.b2FromUsage = p.b2ToUsage;
-                    nR.b2ToUsage = p.b2FromUsage;
-                    nR.b2FuncCode1 = 1;
-                    _lIncoming.Add(nR);
+                    CSmaPacket objReply = p.Copy();
+                    objReply.ab1From = p.ab1To;
+                    objReply.ab1To = p.ab1From;
+                    objReply.i2FromSerialAddr = p.i2ToSerialAddr;
+                    objReply.i2ToSerialAddr = p.i2FromSerialAddr;
+                    objReply.b2FromUsage = p.b2ToUsage;
+                    objReply.b2ToUsage = p.b2FromUsage;
+                    objReply.b2FuncCode1 = 1;
+                    _lIncoming.Add(objReply);
                 }
             }
             catch (Exception exc)

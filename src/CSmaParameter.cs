@@ -378,15 +378,15 @@ namespace PanelAssignment
                         {
                             dctAddr.Add(ul, sp);
                         }
-                        else { Debug.Print("CSmaParameter::Init2() Duplicate address: " + ul.ToString("X8")); }
+                        else { Debug.Print("CSmaParameter::LoadGridMonitoringSettings() Duplicate address: " + ul.ToString("X8")); }
 
 
-                        if (sp.strTagName == null) { Debug.Print("CSmaParameter::Init2() Missing tag. Param address: " + ul.ToString("X8")); }
+                        if (sp.strTagName == null) { Debug.Print("CSmaParameter::LoadGridMonitoringSettings() Missing tag. Param address: " + ul.ToString("X8")); }
                         else if (!dctTag.ContainsKey(sp.strTagName))
                         {
                             dctTag.Add(sp.strTagName, sp);
                         }
-                        else { Debug.Print("CSmaParameter::Init2() Duplicate tag: " + sp.strTagName); }
+                        else { Debug.Print("CSmaParameter::LoadGridMonitoringSettings() Duplicate tag: " + sp.strTagName); }
 
 
                         ushort uipara = (ushort)(((ul & 0x00ff0000) >> 16) + (ul & 0x0000ff00));
@@ -394,14 +394,14 @@ namespace PanelAssignment
                         {
                             dctKey.Add(uipara, sp);
                         }
-                        else { Debug.Print("CSmaParameter::Init2() Duplicate address: " + uipara.ToString("X4")); }
+                        else { Debug.Print("CSmaParameter::LoadGridMonitoringSettings() Duplicate address: " + uipara.ToString("X4")); }
                     }
-                    else { Debug.Print("CSmaParameter::Init2() Did not find parameter with key: " + ul.ToString("X8")); }
+                    else { Debug.Print("CSmaParameter::LoadGridMonitoringSettings() Did not find parameter with key: " + ul.ToString("X8")); }
                 }
             }
             catch (Exception ex)
             {
-                Debug.Print("CSmaParameter::Init2() Exception " + ex);
+                Debug.Print("CSmaParameter::LoadGridMonitoringSettings() Exception " + ex);
             }
         }
 
@@ -451,7 +451,7 @@ namespace PanelAssignment
 
                     CSmaParameter sp = GetParameterByAddress(strKey);
 
-                    if (sp == null) { Debug.Print("CSmaParameter::Init2() Did not find parameter with key: " + ul.ToString("X8")); continue; }
+                    if (sp == null) { Debug.Print("CSmaParameter::LoadDeviceSettings() Did not find parameter with key: " + ul.ToString("X8")); continue; }
 
                     if (!dctAddr.ContainsKey(ul)) dctAddr.Add(ul, sp);
 
@@ -465,7 +465,7 @@ namespace PanelAssignment
             }
             catch (Exception ex)
             {
-                Debug.Print("CSmaParameter::Init2() Exception " + ex);
+                Debug.Print("CSmaParameter::LoadDeviceSettings() Exception " + ex);
             }
         }
 
@@ -518,7 +518,7 @@ namespace PanelAssignment
 
                 if (sp.strDisplayType == "StateTags")
                 {
-                    sp.aSmaStateTagOptions = GetStateTakeOptions(xnXmlItem);
+                    sp.aSmaStateTagOptions = GetStateTagOptions(xnXmlItem);
                 }
 
 
@@ -549,13 +549,13 @@ namespace PanelAssignment
             catch (Exception) { return null; }
         }
 
-        private static SmaStateTagOption[] GetStateTakeOptions(XmlNode xnXmlItem)
+        private static SmaStateTagOption[] GetStateTagOptions(XmlNode xnXmlItem)
         {
             List<SmaStateTagOption> ls = new List<SmaStateTagOption>();
 
-            XmlNode xnItemts = xnXmlItem.SelectSingleNode("Items");
+            XmlNode xnItems = xnXmlItem.SelectSingleNode("Items");
 
-            foreach (XmlNode xnItem in xnItemts.SelectNodes("XmlItem"))
+            foreach (XmlNode xnItem in xnItems.SelectNodes("XmlItem"))
             {
                 SmaStateTagOption sto;
 
@@ -570,7 +570,7 @@ namespace PanelAssignment
                 }
                 catch (Exception ex)
                 {
-                    Debug.Print("GetStateTakeOptions() Exception " + ex);
+                    Debug.Print("GetStateTagOptions() Exception " + ex);
                 }
             }
 

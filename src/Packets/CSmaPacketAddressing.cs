@@ -70,7 +70,7 @@ namespace PanelAssignment.Packets
 			}
 			catch (Exception ex)
 			{
-				Debug.Print("CSMAPacket::SaveSerailNoToMacAddressTable() Exception " + ex);
+				Debug.Print("CSMAPacket::SaveSerailNoToSerialAddress() Exception " + ex);
 				throw;
 			}
 		}
