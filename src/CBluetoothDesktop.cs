@@ -176,7 +176,7 @@ namespace PanelAssignment
 			}
 			catch (Exception ex)
 			{
-				string strMsg = string.Format("Failed to connect.");
+				string strMsg = "Failed to connect.";
 				Debug.Print(strMsg);
 				if (evtStatusMessage != null) evtStatusMessage(this, strMsg);
 			}
@@ -221,7 +221,7 @@ namespace PanelAssignment
 			}
 			catch (Exception ex)
 			{
-				string strMsg = string.Format("Failed to send.");
+				string strMsg = "Failed to send.";
 				Debug.Print(strMsg + " Exception " + ex);
 				if (evtStatusMessage != null) evtStatusMessage(this, strMsg + " Message: " + ex.Message);
 				throw;
@@ -270,7 +270,7 @@ namespace PanelAssignment
 					return;
 				}
 				Debug.Print("CBluetoothDesktop::ReadPump() Shutdown after Exception.");
-				string strMsg = string.Format("Failed to received messages (pump).");
+				string strMsg = "Failed to received messages (pump).";
 				Debug.Print(strMsg + " Exception " + ex);
 				if (evtStatusMessage != null) evtStatusMessage(this, strMsg + " Message: " + ex.Message);
 			}
@@ -343,7 +343,7 @@ namespace PanelAssignment
 			}
 			catch (Exception ex)
 			{
-				string strMsg = string.Format("Failed to read packet.");
+				string strMsg = "Failed to read packet.";
 				Debug.Print(strMsg + " Exception " + ex);
 				if (evtStatusMessage != null) evtStatusMessage(this, strMsg + " Message: " + ex.Message);
 				throw;
@@ -384,7 +384,7 @@ namespace PanelAssignment
 			}
 			catch (Exception ex)
 			{
-				string strMsg = string.Format("Failed to disconnect.");
+				string strMsg = "Failed to disconnect.";
 				Debug.Print(strMsg + " Exception " + ex);
 				if (evtStatusMessage != null) evtStatusMessage(this, strMsg + " Message: " + ex.Message);
 				throw;
@@ -396,8 +396,8 @@ namespace PanelAssignment
 
 			}
 		}
-		private static byte[] abAddrSensor = new byte[] { (byte)0x1B, (byte)0xD6, 0x16, 0x25, 0x80, (byte)0x00 };
-		private static byte[] abAddrWB = new byte[] { (byte)0xEB, 0x7A, 0x1E, 0x25, 0x80, (byte)0x00 };
+		private static byte[] abAddrSensor = new byte[] { 0x1B, 0xD6, 0x16, 0x25, 0x80, 0x00 };
+		private static byte[] abAddrWB = new byte[] { 0xEB, 0x7A, 0x1E, 0x25, 0x80, 0x00 };
 		public static byte[] abAddrLocal = new byte[] { 0xB9, 0x36, 0x09, 0x0E, 0x19, 0x00 };
 
 		private static byte[] abAddrI153 = new byte[] { 0xFB, 0x55, 0x20, 0x25, 0x80, 0x00 };

@@ -131,9 +131,9 @@ namespace PanelAssignment
         public static CSmaParameter Lookup(byte[] ab, int iOffset = 0)
         {
             ushort
-                ui1 = (ushort)(ab[iOffset]),
+                ui1 = ab[iOffset],
                 ui2 = (ushort)(ab[iOffset + 1] * 256),
-                ui = (ushort)0;
+                ui = 0;
 
             ui |= ui2;
             ui |= ui1;

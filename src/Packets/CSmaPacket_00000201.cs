@@ -45,7 +45,7 @@ namespace PanelAssignment.Packets
         {
             get
             {
-                return (ulong)(uint)(((abPayLoad[75 + 3] * 16777216) + (abPayLoad[75 + 2] * 65536) + (abPayLoad[75 + 1] * 256) + (abPayLoad[75])));
+                return (uint)(((abPayLoad[75 + 3] * 16777216) + (abPayLoad[75 + 2] * 65536) + (abPayLoad[75 + 1] * 256) + (abPayLoad[75])));
             }
         }
 

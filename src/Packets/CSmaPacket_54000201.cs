@@ -12,13 +12,12 @@ namespace PanelAssignment.Packets
         }
         public byte bGapIndex {
             get {
-                int iIndex = 58;
-                return abPayLoad[iIndex];
+                return abPayLoad[58];
             }
         }
         public int gap {
             get {
-                switch ((int)bGapIndex)
+                switch (bGapIndex)
                 {
                     case (0x08):
                         return 40; // unconfirmed
