@@ -140,12 +140,12 @@ using PanelAssignment.Packets;
                         throw new Exception("Failed to start dialog. No LogonPing received.");
                     objBluetoothDesktop.Send(CSmaPacket.NewTemplated(0, "LogonPing",
                         new CSmaPacket.SmaPacketByteSequence[] { new CSmaPacket.SmaPacketByteSequence(0x1A, new byte[] { bSmaBlueToothChannelNo }) },
-                        61607659110520,
+                        CSmaPacket.uiSerialAddrPC,
                         CSmaPacket.abAddrI153,
                         new byte[] { 0, 0, 0, 0, 0, 0 },
                         0xFF, // channel
                         0xFF, // priority
-                        (UInt16)0xFFFF));      // encyption status
+                        0xFFFF));      // encyption status
 
                     if (!evtLogonPing2Recv.WaitOne(tsStartTimeout))
                         throw new Exception("Failed to start dialog. No LogonPing2 received.");
@@ -428,7 +428,7 @@ using PanelAssignment.Packets;
                 {
                     ab = new byte[iBytes];
                     long i = 0;
-                    while (i < (long)iBytes)
+                    while (i < iBytes)
                     {
                         ab[i++] = (byte)(ui & 0xFF);
                         ui >>= 8;
@@ -472,7 +472,7 @@ using PanelAssignment.Packets;
                         case CSmaPacket.eSmaPacketType.PingResponse:
                             {
                                 byte[] abAddr = objSmaPacket.ab1From;
-                                UInt64 uiSerialNo = (UInt64)objSmaPacket.i2FromSerialNo;
+                                UInt64 uiSerialNo = objSmaPacket.i2FromSerialNo;
 
                                 lock (dctLastPingResponse)
                                 {
@@ -530,7 +530,7 @@ using PanelAssignment.Packets;
                                 System.Diagnostics.Debug.Print("SetParamNotification Paramater {0} Set to {1} of {2}", uiParam.ToString("X4"), uiValue1, uiMax1);
                                 if (this.OnParameterChange != null)
                                 {
-                                    this.OnParameterChange(this, objSmaPacket.i2FromSerialNo, CSmaParameter.Lookup(uiParam), (ulong)uiValue1, (ulong)uiMax1, 0, dtm);
+                                    this.OnParameterChange(this, objSmaPacket.i2FromSerialNo, CSmaParameter.Lookup(uiParam), uiValue1, uiMax1, 0, dtm);
                                 }
                                 break;
                             }
@@ -581,16 +581,12 @@ using PanelAssignment.Packets;
             {
             bool bLogonAsInstaller = (strUserName.Trim().ToLower() == "installer");
 
-            long iDestAddress = 0xFFFFFFFFFFFF;
-
-            string strName = "LogonRequest";
             CSmaPacket.SmaPacketByteSequence[] aSequences = new CSmaPacket.SmaPacketByteSequence[3];
             aSequences[0] = (new CSmaPacket.SmaPacketByteSequence(0x33, bLogonAsInstaller ? new byte[] { 0x0A } : new byte[] { 7 }));
             aSequences[1] = (new CSmaPacket.SmaPacketByteSequence(0x3B, abTime(DateTime.UtcNow)));
             aSequences[2] = (new CSmaPacket.SmaPacketByteSequence(0x43, abPassword(bLogonAsInstaller, strPassword)));
 
-            CSmaPacket objSmaPacket = CSmaPacket.NewTemplated((ulong)iDestAddress, strName, aSequences);
-            return objSmaPacket;
+            return CSmaPacket.NewTemplated(uiSerialNoBroadcast, "LogonRequest", aSequences);
             }
             private CSmaPacket spTime01(DateTime dtm1, DateTime dtm2, DateTime dtm3)
             {
@@ -635,7 +631,7 @@ using PanelAssignment.Packets;
                     }
                     else
                     {
-                        ushort c = (ushort)strPassword[j];
+                        ushort c = strPassword[j];
                         byte x = (byte)((c + b) % 256);
                         lstResult.Add(x);
                         j++;

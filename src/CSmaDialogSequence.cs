@@ -77,8 +77,8 @@ namespace PanelAssignment
                 this._lIncoming = lIncoming;
                 this._i2FromSerialNo = i2FromSerialNo;
                 this._iRepeat = iRepeat;
-                this._tsSequenceRepeatDelay = new TimeSpan(iSequenceRepeatDelayInSeconds * 10000000L);
-                this._tsTimeout = new TimeSpan(iTimeoutInSeconds * 10000000L);
+                this._tsSequenceRepeatDelay = new TimeSpan(iSequenceRepeatDelayInSeconds * TimeSpan.TicksPerSecond);
+                this._tsTimeout = new TimeSpan(iTimeoutInSeconds * TimeSpan.TicksPerSecond);
                 this._DialogSequenceCompleted = DialogSequenceCompleted;
                 this.Name = Name;
                 this.Tag = Tag;

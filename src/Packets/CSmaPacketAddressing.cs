@@ -38,13 +38,13 @@ namespace PanelAssignment.Packets
 			try
 			{
 				// Make sure static dest and broadcast are there.
-				if (!dctSerialNo_SerialAddr.ContainsKey(281474976710655))
+				if (!dctSerialNo_SerialAddr.ContainsKey(CSmaDialog.uiSerialNoBroadcast))
 				{
-					dctSerialNo_SerialAddr.Add(281474976710655, 281474976710655);
+					dctSerialNo_SerialAddr.Add(CSmaDialog.uiSerialNoBroadcast, CSmaDialog.uiSerialNoBroadcast);
 				}
-				if (!dctSerialNo_SerialAddr.ContainsKey(0))
+				if (!dctSerialNo_SerialAddr.ContainsKey(CSmaDialog.uiSerialNoRoot))
 				{
-					dctSerialNo_SerialAddr.Add(0, 0);
+					dctSerialNo_SerialAddr.Add(CSmaDialog.uiSerialNoRoot, CSmaDialog.uiSerialNoRoot);
 				}
 
 				using (MemoryStream ms = new MemoryStream())
@@ -113,11 +113,11 @@ namespace PanelAssignment.Packets
 		public static void InitSerailNoToSerialAddress()
 		{
 			dctSerialNo_SerialAddr = new Dictionary<ulong, ulong>();
-			dctSerialNo_SerialAddr.Add(2100605282, 137665267761230);
-			dctSerialNo_SerialAddr.Add(2110196153, 138293815083136);
-			dctSerialNo_SerialAddr.Add(18025, 1181286536);
-			dctSerialNo_SerialAddr.Add(2110134604, 138289781407872);
-			dctSerialNo_SerialAddr.Add(281474976710655, 281474976710655);
+			dctSerialNo_SerialAddr.Add(CSmaDialog.uiSerialNoI282, 137665267761230);
+			dctSerialNo_SerialAddr.Add(CSmaDialog.uiSerialNoI153, 138293815083136);
+			dctSerialNo_SerialAddr.Add(CSmaDialog.uiSerialNoSENSOR, 1181286536);
+			dctSerialNo_SerialAddr.Add(CSmaDialog.uiSerialNoI604, 138289781407872);
+			dctSerialNo_SerialAddr.Add(CSmaDialog.uiSerialNoBroadcast, CSmaDialog.uiSerialNoBroadcast);
 		}
 
 		/// <summary>
@@ -128,13 +128,13 @@ namespace PanelAssignment.Packets
 			try
 			{
 				// Make sure static dest and broadcast are there.
-				if (!dctSerialNo_BtAddress.ContainsKey(281474976710655))
+				if (!dctSerialNo_BtAddress.ContainsKey(CSmaDialog.uiSerialNoBroadcast))
 				{
-					dctSerialNo_BtAddress.Add(281474976710655, new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+					dctSerialNo_BtAddress.Add(CSmaDialog.uiSerialNoBroadcast, new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
 				}
-				if (!dctSerialNo_BtAddress.ContainsKey(0))
+				if (!dctSerialNo_BtAddress.ContainsKey(CSmaDialog.uiSerialNoRoot))
 				{
-					dctSerialNo_BtAddress.Add(0, new byte[6]);
+					dctSerialNo_BtAddress.Add(CSmaDialog.uiSerialNoRoot, new byte[6]);
 				}
 
 				using (MemoryStream ms = new MemoryStream())
@@ -211,12 +211,12 @@ namespace PanelAssignment.Packets
 		{
 			dctSerialNo_BtAddress = new Dictionary<ulong, byte[]>();
 
-			dctSerialNo_BtAddress.Add(2100605282, new byte[] { (byte)0x55, (byte)0xA7, (byte)0x27, (byte)0x25, (byte)0x80, (byte)0x00, });
-			dctSerialNo_BtAddress.Add(2110196153, new byte[] { (byte)0xFB, (byte)0x55, (byte)0x20, (byte)0x25, (byte)0x80, (byte)0x00, });
-			dctSerialNo_BtAddress.Add(18025, new byte[] { (byte)0x1B, (byte)0xD6, (byte)0x16, (byte)0x25, (byte)0x80, (byte)0x00, });
-			dctSerialNo_BtAddress.Add(2110134604, new byte[] { (byte)0xC0, (byte)0x82, (byte)0x1D, (byte)0x25, (byte)0x80, (byte)0x00, });
-			dctSerialNo_BtAddress.Add(281474976710655, new byte[] { (byte)0xFF, (byte)0xFF, (byte)0xFF, (byte)0xFF, (byte)0xFF, (byte)0xFF, });
-			dctSerialNo_BtAddress.Add(0, new byte[6]);
+			dctSerialNo_BtAddress.Add(CSmaDialog.uiSerialNoI282, new byte[] { 0x55, 0xA7, 0x27, 0x25, 0x80, 0x00, });
+			dctSerialNo_BtAddress.Add(CSmaDialog.uiSerialNoI153, new byte[] { 0xFB, 0x55, 0x20, 0x25, 0x80, 0x00, });
+			dctSerialNo_BtAddress.Add(CSmaDialog.uiSerialNoSENSOR, new byte[] { 0x1B, 0xD6, 0x16, 0x25, 0x80, 0x00, });
+			dctSerialNo_BtAddress.Add(CSmaDialog.uiSerialNoI604, new byte[] { 0xC0, 0x82, 0x1D, 0x25, 0x80, 0x00, });
+			dctSerialNo_BtAddress.Add(CSmaDialog.uiSerialNoBroadcast, new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, });
+			dctSerialNo_BtAddress.Add(CSmaDialog.uiSerialNoRoot, new byte[6]);
 		}
 
 	}
